@@ -218,6 +218,21 @@ namespace Pelteria.Diagnostics
             return _loggerCommon.Log(ex, optMsg);
         }
 
+        /// <summary>
+        /// Writes optMsg and the exception at level Error and returns the text written.
+        /// </summary>
+        public string Log(Exception ex, string optMsg, string fileName = null)
+        {
+            var text = optMsg + " " + ExceptionText(ex);
+            Log(text, LogLevel.Error, fileName);
+            return text;
+        }
+
+        protected virtual string ExceptionText(Exception ex)
+        {
+            return ex.ToString();
+        }
+
         #region Util methods
 
 

@@ -1,0 +1,10 @@
+namespace Pelteria.Diagnostics
+{
+    public enum LogLevel
+    {
+        Info,
+        Warning,
+        Error,
+        Debug
+    }
+}
