@@ -5,7 +5,9 @@ using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Threading;
 
 namespace Pelteria
@@ -122,7 +124,7 @@ namespace Pelteria
 
             DefaultLocalAnalysisDatabase  = System.IO.Path.Combine(PelteriaDataFolderUser, "pelteriadb.db");
 
-            var root = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var root = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
             DefaultResultsBackUpFolder = System.IO.Path.Combine(root, "Pelteria"); //i.e.: /Documents/Pelteria/
 
         }
@@ -150,7 +152,7 @@ namespace Pelteria
             }
             if (Util.OS.IsLinux())
             {
-                return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelteria", "Config");//i.e. /home/{user}/.local/share/Pelteria/Config/
+                return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Pelteria", "Config");//i.e. /home/{user}/.local/share/Pelteria/Config/
             }
             return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelteria");//i.e. {C}:\ProgramData\Pelteria
         }
@@ -205,8 +207,26 @@ namespace Pelteria
             catch (Exception) { }
         }
 
+        /// <summary>
+        /// Gives every user read, write and execute on the folder.
+        /// </summary>
         internal static void GrantPermission(string path)
         {
+            if (Util.OS.IsWindows())
+            {
+                var dirInfo = new DirectoryInfo(path);
+                var security = dirInfo.GetAccessControl();
+                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                    FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                    PropagationFlags.None, AccessControlType.Allow));
+                dirInfo.SetAccessControl(security);
+            }
+            else
+            {
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                    | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute
+                    | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute);
+            }
         }
 
 

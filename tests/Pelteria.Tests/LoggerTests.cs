@@ -83,5 +83,14 @@ namespace Pelteria.Tests
                 Assert.Equal(50, lines.Count(l => l.Contains(" " + t + "-") && l.EndsWith((char)('a' + t))));
             }
         }
+
+        [Fact]
+        public void Dbg_WritesDebugEntryInDebugBuild()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            Logger.Default.Dbg("dbg " + id);
+
+            Assert.Matches(Dated + @"D T\d+ dbg ", Assert.Single(LinesWith(Logger.Default.FileName, id)));
+        }
     }
 }

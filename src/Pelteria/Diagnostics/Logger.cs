@@ -156,6 +156,9 @@ namespace Pelteria.Diagnostics
         //(1)
         public void Dbg(string log)
         {
+#if DEBUG
+            Log(log, LogLevel.Debug);
+#endif
         }
 
         //(2)
