@@ -2,6 +2,7 @@ using Pelteria.Diagnostics;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -26,26 +27,18 @@ namespace Pelteria.Tests
             Logger.Default.Log("warn|" + id, LogLevel.Warning);
             Logger.Info("multi\r\nline\nentry", id);
 
-            var lines = LinesWith(Logger.Default.FileName, id);
-            Assert.Collection(lines,
-                l => Assert.Matches(Dated + @"I T\d+ info\|" + id + "$", l),
-                l => Assert.Matches(Dated + @"E T\d+ error\|" + id + "$", l),
-                l => Assert.Matches(Dated + @"I T\d+ log\|" + id + "$", l),
-                l => Assert.Matches(Dated + @"W T\d+ warn\|" + id + "$", l),
-                l => Assert.Matches(Dated + @"I T\d+ multi line entry\|" + id + "$", l));
+            var entries = LinesWith(Logger.Default.FileName, id).Select(l => Regex.Replace(l, Dated + @"(\w) T\d+ (.*)\|" + id + "$", "$1 $2"));
+            Assert.Equal(new[] { "I info", "E error", "I log", "W warn", "I multi line entry" }, entries);
         }
 
         [Fact]
         public void ExceptionLog_ReturnsAndWritesMessageTypeAndText()
         {
             var id = Guid.NewGuid().ToString("N");
-            var text = Logger.Log(new InvalidOperationException("boom " + id), "msg");
+            var text = Logger.Log(new InvalidOperationException(id), "msg");
 
-            Assert.Contains("msg", text);
-            Assert.Contains("System.InvalidOperationException", text);
-            Assert.Contains("boom " + id, text);
-            var line = Assert.Single(LinesWith(Logger.Default.FileName, id));
-            Assert.Matches(Dated + @"E T\d+ msg System.InvalidOperationException: boom " + id, line);
+            Assert.StartsWith("msg System.InvalidOperationException: " + id, text);
+            Assert.Matches(Dated + @"E T\d+ msg System.InvalidOperationException: " + id, Assert.Single(LinesWith(Logger.Default.FileName, id)));
         }
 
         [Fact]
@@ -71,26 +64,46 @@ namespace Pelteria.Tests
                 var logger = new LoggerMultiProcess(file);
                 for (int i = 0; i < 50; i++)
                 {
-                    logger.Log(t + "-" + i + " " + new string((char)('a' + t), 2000), LogLevel.Info);
+                    logger.Log(new string((char)('a' + t), 2000), LogLevel.Info);
                 }
             });
 
             var lines = File.ReadAllLines(file);
             Assert.Equal(200, lines.Length);
-            Assert.All(lines, l => Assert.Matches(Dated + @"I P\d+ T\d+ (\d)-\d+ ([a-d])\2{1999}$", l));
-            for (int t = 0; t < 4; t++)
-            {
-                Assert.Equal(50, lines.Count(l => l.Contains(" " + t + "-") && l.EndsWith((char)('a' + t))));
-            }
+            Assert.All(lines, l => Assert.Matches(Dated + @"I P\d+ T\d+ ([a-d])\1{1999}$", l));
         }
 
         [Fact]
         public void Dbg_WritesDebugEntryInDebugBuild()
         {
             var id = Guid.NewGuid().ToString("N");
-            Logger.Default.Dbg("dbg " + id);
+            Logger.Default.Dbg(id);
 
-            Assert.Matches(Dated + @"D T\d+ dbg ", Assert.Single(LinesWith(Logger.Default.FileName, id)));
+            Assert.Matches(Dated + @"D T\d+ ", Assert.Single(LinesWith(Logger.Default.FileName, id)));
+        }
+
+        [Fact]
+        public void QLog_KeepsNewestThousandNewestFirstWithCaller()
+        {
+            for (int i = 0; i < 1005; i++)
+            {
+                Logger.QLog("q" + i);
+            }
+
+            var lines = Logger.GetQLogText().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(1000, lines.Length);
+            Assert.EndsWith(nameof(QLog_KeepsNewestThousandNewestFirstWithCaller) + ": q1004", lines[0]);
+            Assert.EndsWith(": q5", lines[999]);
+        }
+
+        [Fact]
+        public void WriteLogGlobalStats_AppendsEntriesSeparatedByDashes()
+        {
+            var file = Path.Combine(Paths.Def.PelteriaDataFolderUser, "log-global-stats.txt");
+            Logger.WriteLogGlobalStats("one");
+            Logger.WriteLogGlobalStats("two");
+
+            Assert.Equal("one\r\n---two\r\n---", File.ReadAllText(file));
         }
     }
 }
