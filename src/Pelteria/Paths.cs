@@ -286,8 +286,9 @@ namespace Pelteria
                 // When the source is missing, nothing happens and an existing target is left
                 // alone.
                 if (!File.Exists(oldName)) return;
-                DeleteFileSafe(newName);
-                File.Move(oldName, newName);
+                // The target is replaced by the move itself, so it is kept when the move fails.
+                if (File.Exists(newName)) File.SetAttributes(newName, FileAttributes.Normal);
+                File.Move(oldName, newName, true);
             }
             catch (Exception)
             { }
