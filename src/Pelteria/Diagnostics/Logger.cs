@@ -29,7 +29,7 @@ namespace Pelteria.Diagnostics
         /// QLog keeps only the newest 1000 entries in memory; older ones are dropped from the
         /// front.
         /// </summary>
-        private const int QLogMaxlenght = 1000;
+        private const int QLogMaxLength = 1000;
         private static readonly Queue<string> _queue = new Queue<string>();
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Pelteria.Diagnostics
                 // logged it.
                 var methodName = new StackFrame(1).GetMethod().Name;
                 _queue.Enqueue(DateTime.Now.ToString("HH:mm:ss ") + methodName + ": " + log);
-                if (_queue.Count > QLogMaxlenght) _queue.Dequeue();
+                if (_queue.Count > QLogMaxLength) _queue.Dequeue();
             }
 
         }
@@ -150,7 +150,7 @@ namespace Pelteria.Diagnostics
         }
 
 
-        #region Debort logs
+        #region Debug logs
 
         //It's necessary conditional compiling symbols in csproj (DEBUG), otherwise is not compiled
         //(1)
