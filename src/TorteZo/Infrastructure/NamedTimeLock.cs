@@ -51,8 +51,7 @@ namespace TorteZo.Infrastructure
                     lockitem.Locks--;
                     if (lockitem.Locks <= 0)
                     {
-                        LockItem trash;
-                        _dictionary.TryRemove(resNameLocked, out trash);
+                        _dictionary.TryRemove(resNameLocked, out _);
                     }
                 }
             }
